@@ -4,6 +4,19 @@ using System.Windows.Forms;
 
 
 namespace Undelete4Free;
+#region Step1Control
+
+public class Step1Control : UserControl
+{
+    public ComboBox DriveCombo { get; } = new();
+    public Button RefreshButton { get; } = new();
+    public event EventHandler? SourceStateChanged;
+    public bool CanStart => DriveCombo.SelectedItem is DriveItem;
+    public bool FolderMode => false;
+    public string SelectedFolder => "";
+    public void ResyncFolder() => SourceStateChanged?.Invoke(this, EventArgs.Empty);
+}
+#endregion
 #region Step2Control
 
 public class Step2Control : UserControl
