@@ -44,7 +44,7 @@ internal sealed class DiskImage : IDisposable
             for (int i = 1; i < parts.Length; i++) Run("mmd", $"-i {File} ::/{string.Join("/", parts.Take(i))}", check: false);
             var temp = Path.Combine(folder, "data");
             System.IO.File.WriteAllBytes(temp, data);
-            Run("mcopy", $"-i {File} {temp} ::/{path}");
+            Run("mcopy", $"-i {File} {temp} \"::/{path}\"");
         }
         else Mounted(root =>
         {
@@ -56,7 +56,7 @@ internal sealed class DiskImage : IDisposable
 
     public void Delete(string path)
     {
-        if (Format.StartsWith("FAT")) Run("mdel", $"-i {File} ::/{path}");
+        if (Format.StartsWith("FAT")) Run("mdel", $"-i {File} \"::/{path}\"");
         else Mounted(root => System.IO.File.Delete(Path.Combine(root, path)));
     }
 
