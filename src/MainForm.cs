@@ -647,8 +647,9 @@ public sealed class MainForm : Form
         }
         catch (Exception ex)
         {
-            // A failure is treated like a pause, so Resume retries the phase that failed.
-            scanWasStopped = true; pausedPhase = phase; progressText.Text = L.T("Failed"); MessageBox.Show(ex.Message, L.T("FailedTitle"), MessageBoxButtons.OK, MessageBoxIcon.Error);
+            // A failure is treated like a pause, so Resume retries the phase that failed. The status
+            // is set after the message box, while which the timer still shows the scan's progress.
+            scanWasStopped = true; pausedPhase = phase; MessageBox.Show(ex.Message, L.T("FailedTitle"), MessageBoxButtons.OK, MessageBoxIcon.Error); progressText.Text = L.T("Failed");
         }
         finally
         {
