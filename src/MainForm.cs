@@ -743,8 +743,10 @@ public sealed class MainForm : Form
     private static FoundFile ValidateFound(RawVolume v, FoundFile f)
     {
         var state = FileValidator.Validate(v, f);
-        return f with { Integrity = state, Status = state switch { IntegrityState.Verified => L.T("ChanceVeryGood"), IntegrityState.Good => L.T("ChanceGood"), IntegrityState.Damaged => L.T("ChanceDamaged"), _ => L.T("ChanceUncertain") } };
+        return f with { Integrity = state, Status = ChanceText(state) };
     }
+
+    internal static string ChanceText(IntegrityState state) => state switch { IntegrityState.Verified => L.T("ChanceVeryGood"), IntegrityState.Good => L.T("ChanceGood"), IntegrityState.Damaged => L.T("ChanceDamaged"), _ => L.T("ChanceUncertain") };
 
     private void UpdateSummary()
     {
