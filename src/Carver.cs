@@ -36,8 +36,8 @@ public static class Carver
                 var state = FileValidator.Validate(v, start, length, type);
                 // Named from the offset, so a resumed scan gives the same name and MainForm's
                 // duplicate guard drops it.
-                yield return new FoundFile(start, length, type, $"recovered_{start}.{type}", MainForm.ChanceText(state), "", null,
-                    RecoverySource.DeepScan, state);
+                var file = new FoundFile(start, length, type, $"recovered_{start}.{type}", "", "", null, RecoverySource.DeepScan, state);
+                yield return file with { Status = MainForm.ChanceText(file) };
                 // The walk goes on at the first boundary after the file, in this chunk or past it.
                 long after = (start + length + 511) / 512 * 512;
                 if (after >= pos + n) { next = after; break; }

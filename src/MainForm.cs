@@ -445,7 +445,7 @@ public sealed class MainForm : Form
     /// </summary>
     private static int ChanceRank(FoundFile f) => f.Integrity switch { IntegrityState.Verified => 0, IntegrityState.Good => 1,
         IntegrityState.Uncertain => 2, IntegrityState.Unknown => 2, IntegrityState.Damaged => 3, _ => 2 };
-    private static string ChanceText(FoundFile f) => f.Integrity switch { IntegrityState.Verified => L.T("ChanceVeryGood"),
+    internal static string ChanceText(FoundFile f) => f.Integrity switch { IntegrityState.Verified => L.T("ChanceVeryGood"),
         IntegrityState.Good => L.T("ChanceGood"), IntegrityState.Damaged => L.T("ChanceDamaged"), _ => L.T("ChanceUncertain") }; 
     private void SelectAllChanged()
     {
@@ -744,10 +744,8 @@ public sealed class MainForm : Form
     private static FoundFile ValidateFound(RawVolume v, FoundFile f)
     {
         var state = FileValidator.Validate(v, f);
-        return f with { Integrity = state, Status = ChanceText(state) };
+        return f with { Integrity = state, Status = state switch { IntegrityState.Verified => L.T("ChanceVeryGood"), IntegrityState.Good => L.T("ChanceGood"), IntegrityState.Damaged => L.T("ChanceDamaged"), _ => L.T("ChanceUncertain") } };
     }
-
-    internal static string ChanceText(IntegrityState state) => state switch { IntegrityState.Verified => L.T("ChanceVeryGood"), IntegrityState.Good => L.T("ChanceGood"), IntegrityState.Damaged => L.T("ChanceDamaged"), _ => L.T("ChanceUncertain") };
 
     private void UpdateSummary()
     {
