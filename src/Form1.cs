@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 
@@ -8,13 +9,204 @@ namespace Undelete4Free;
 
 public class Step1Control : UserControl
 {
-    public ComboBox DriveCombo { get; } = new();
-    public Button RefreshButton { get; } = new();
+    // Public accessors for Form1 to wire up
+    public ComboBox DriveCombo => driveCombo;
+    public Button RefreshButton => refreshButton;
     public event EventHandler? SourceStateChanged;
-    public bool CanStart => DriveCombo.SelectedItem is DriveItem;
-    public bool FolderMode => false;
-    public string SelectedFolder => "";
-    public void ResyncFolder() => SourceStateChanged?.Invoke(this, EventArgs.Empty);
+    public bool CanStart => driveCombo.SelectedItem is DriveItem;
+    public bool FolderMode => oneFolder.Checked;
+    public string SelectedFolder => folderText.Text;
+
+    public Step1Control()
+    {
+        InitializeComponent();
+        ApplyText();
+        driveCombo.SelectedIndexChanged += (_, _) => { ResyncFolder(); SourceStateChanged?.Invoke(this, EventArgs.Empty); };
+        // The two radio buttons change together, so one handler covers both.
+        oneFolder.CheckedChanged += (_, _) =>
+        {
+            folderText.Enabled = browseButton.Enabled = oneFolder.Checked;
+            SourceStateChanged?.Invoke(this, EventArgs.Empty);
+        };
+        browseButton.Click += (_, _) => Browse();
+    }
+
+    /// <summary>
+    /// Clears a folder that does not lie on the chosen drive, with the same test as
+    /// MainForm.StartFromSource. With no drive chosen (as while the list is refilled) it is kept.
+    /// </summary>
+    public void ResyncFolder()
+    {
+        if (driveCombo.SelectedItem is not DriveItem drive || string.IsNullOrWhiteSpace(folderText.Text)) return;
+        var rootPath = Path.GetFullPath(drive.Root).TrimEnd('\\');
+        var fullPath = Path.GetFullPath(folderText.Text).TrimEnd('\\');
+        if (!fullPath.Equals(rootPath, StringComparison.OrdinalIgnoreCase) &&
+            !fullPath.StartsWith(rootPath + "\\", StringComparison.OrdinalIgnoreCase))
+            folderText.Clear();
+    }
+
+    private void Browse()
+    {
+        using var dialog = new FolderBrowserDialog();
+        if (driveCombo.SelectedItem is DriveItem drive) dialog.SelectedPath = drive.Root;
+        if (dialog.ShowDialog(FindForm()) == DialogResult.OK) folderText.Text = dialog.SelectedPath;
+    }
+
+    private void ApplyText()
+    {
+        titleLabel.Text = L.T("SelectSource");
+        stepLabel.Text = L.F("Step", 1);
+        driveLabel.Text = L.T("DriveLabel");
+        refreshButton.Text = L.T("Refresh");
+        wholeDrive.Text = L.T("WholeDrive");
+        oneFolder.Text = L.T("OneFolder");
+        browseButton.Text = L.T("Browse");
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing && components != null) components.Dispose();
+        base.Dispose(disposing);
+    }
+
+    #region Designer code
+
+    private System.ComponentModel.IContainer components = null;
+
+    internal TableLayoutPanel root;
+    internal TableLayoutPanel driveRow;
+    internal TableLayoutPanel folderRow;
+    internal Label titleLabel;
+    internal Label stepLabel;
+    internal Label driveLabel;
+    internal ComboBox driveCombo;
+    internal Button refreshButton;
+    internal RadioButton wholeDrive;
+    internal RadioButton oneFolder;
+    internal TextBox folderText;
+    internal Button browseButton;
+
+    private void InitializeComponent()
+    {
+        root = new System.Windows.Forms.TableLayoutPanel();
+        driveRow = new System.Windows.Forms.TableLayoutPanel();
+        folderRow = new System.Windows.Forms.TableLayoutPanel();
+        titleLabel = new System.Windows.Forms.Label();
+        stepLabel = new System.Windows.Forms.Label();
+        driveLabel = new System.Windows.Forms.Label();
+        driveCombo = new System.Windows.Forms.ComboBox();
+        refreshButton = new System.Windows.Forms.Button();
+        wholeDrive = new System.Windows.Forms.RadioButton();
+        oneFolder = new System.Windows.Forms.RadioButton();
+        folderText = new System.Windows.Forms.TextBox();
+        browseButton = new System.Windows.Forms.Button();
+        root.SuspendLayout();
+        driveRow.SuspendLayout();
+        folderRow.SuspendLayout();
+        SuspendLayout();
+        // root
+        root.BackColor = System.Drawing.Color.FromArgb(248, 248, 248);
+        root.ColumnCount = 2;
+        root.ColumnStyles.Add(new ColumnStyle(System.Windows.Forms.SizeType.Percent, 100F));
+        root.ColumnStyles.Add(new ColumnStyle(System.Windows.Forms.SizeType.AutoSize));
+        root.Dock = System.Windows.Forms.DockStyle.Fill;
+        root.Name = "root";
+        root.Padding = new System.Windows.Forms.Padding(42, 20, 44, 20);
+        root.RowCount = 7;
+        root.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 52F));
+        root.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize));
+        root.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 40F));
+        root.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize));
+        root.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.AutoSize));
+        root.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Absolute, 40F));
+        root.RowStyles.Add(new System.Windows.Forms.RowStyle(System.Windows.Forms.SizeType.Percent, 100F));
+        // titleLabel
+        titleLabel.AutoSize = true;
+        titleLabel.Font = new System.Drawing.Font("Segoe UI", 18F, System.Drawing.FontStyle.Bold);
+        titleLabel.Margin = new System.Windows.Forms.Padding(0);
+        titleLabel.Name = "titleLabel";
+        // stepLabel
+        stepLabel.Anchor = System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right;
+        stepLabel.AutoSize = true;
+        stepLabel.ForeColor = System.Drawing.Color.FromArgb(100, 100, 100);
+        stepLabel.Margin = new System.Windows.Forms.Padding(16, 5, 0, 0);
+        stepLabel.Name = "stepLabel";
+        // driveLabel
+        driveLabel.AutoSize = true;
+        driveLabel.Font = new System.Drawing.Font("Segoe UI", 10F, System.Drawing.FontStyle.Bold);
+        driveLabel.Margin = new System.Windows.Forms.Padding(2, 0, 0, 4);
+        driveLabel.Name = "driveLabel";
+        // driveRow: drive list + Refresh
+        driveRow.ColumnCount = 2;
+        driveRow.ColumnStyles.Add(new ColumnStyle(System.Windows.Forms.SizeType.Percent, 100F));
+        driveRow.ColumnStyles.Add(new ColumnStyle(System.Windows.Forms.SizeType.Absolute, 110F));
+        driveRow.Controls.Add(driveCombo, 0, 0);
+        driveRow.Controls.Add(refreshButton, 1, 0);
+        driveRow.Dock = System.Windows.Forms.DockStyle.Fill;
+        driveRow.Margin = new System.Windows.Forms.Padding(2, 0, 0, 0);
+        driveCombo.Anchor = System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right;
+        driveCombo.DropDownStyle = ComboBoxStyle.DropDownList;
+        driveCombo.Font = new System.Drawing.Font("Segoe UI", 10F);
+        driveCombo.Margin = new Padding(0, 3, 8, 3);
+        driveCombo.Name = "driveCombo";
+        refreshButton.Anchor = System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right;
+        refreshButton.Height = 27;
+        refreshButton.Margin = new Padding(0, 3, 0, 3);
+        refreshButton.Name = "refreshButton";
+        refreshButton.UseVisualStyleBackColor = true;
+        // wholeDrive / oneFolder
+        wholeDrive.AutoSize = true;
+        wholeDrive.Checked = true;
+        wholeDrive.Font = new System.Drawing.Font("Segoe UI", 10F);
+        wholeDrive.Margin = new System.Windows.Forms.Padding(2, 16, 0, 0);
+        wholeDrive.Name = "wholeDrive";
+        oneFolder.AutoSize = true;
+        oneFolder.Font = new System.Drawing.Font("Segoe UI", 10F);
+        oneFolder.Margin = new System.Windows.Forms.Padding(2, 6, 0, 0);
+        oneFolder.Name = "oneFolder";
+        // folderRow: folder box + Browse, enabled only in folder mode
+        folderRow.ColumnCount = 2;
+        folderRow.ColumnStyles.Add(new ColumnStyle(System.Windows.Forms.SizeType.Percent, 100F));
+        folderRow.ColumnStyles.Add(new ColumnStyle(System.Windows.Forms.SizeType.Absolute, 110F));
+        folderRow.Controls.Add(folderText, 0, 0);
+        folderRow.Controls.Add(browseButton, 1, 0);
+        folderRow.Dock = System.Windows.Forms.DockStyle.Fill;
+        folderRow.Margin = new System.Windows.Forms.Padding(22, 0, 0, 0);
+        folderText.Anchor = System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right;
+        folderText.Enabled = false;
+        folderText.Font = new System.Drawing.Font("Segoe UI", 10F);
+        folderText.Margin = new Padding(0, 3, 8, 3);
+        folderText.Name = "folderText";
+        browseButton.Anchor = System.Windows.Forms.AnchorStyles.Left | System.Windows.Forms.AnchorStyles.Right;
+        browseButton.Enabled = false;
+        browseButton.Height = 27;
+        browseButton.Margin = new Padding(0, 3, 0, 3);
+        browseButton.Name = "browseButton";
+        browseButton.UseVisualStyleBackColor = true;
+        root.Controls.Add(titleLabel, 0, 0);
+        root.Controls.Add(stepLabel, 1, 0);
+        root.Controls.Add(driveLabel, 0, 1);
+        root.Controls.Add(driveRow, 0, 2);
+        root.Controls.Add(wholeDrive, 0, 3);
+        root.Controls.Add(oneFolder, 0, 4);
+        root.Controls.Add(folderRow, 0, 5);
+        root.SetColumnSpan(driveLabel, 2);
+        root.SetColumnSpan(driveRow, 2);
+        root.SetColumnSpan(wholeDrive, 2);
+        root.SetColumnSpan(oneFolder, 2);
+        root.SetColumnSpan(folderRow, 2);
+        Controls.Add(root);
+        Name = "Step1Control";
+        Size = new System.Drawing.Size(940, 420);
+        root.ResumeLayout(false);
+        root.PerformLayout();
+        driveRow.ResumeLayout(false);
+        driveRow.PerformLayout();
+        folderRow.ResumeLayout(false);
+        folderRow.PerformLayout();
+        ResumeLayout(false);
+    }
+    #endregion
 }
 #endregion
 #region Step2Control

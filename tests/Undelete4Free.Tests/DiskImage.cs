@@ -60,7 +60,7 @@ internal sealed class DiskImage : IDisposable
         else Mounted(root => System.IO.File.Delete(Path.Combine(root, path)));
     }
 
-    private void Mounted(Action<string> work)
+    internal void Mounted(Action<string> work)
     {
         var mount = Path.Combine(folder, "mnt");
         Directory.CreateDirectory(mount);
