@@ -92,8 +92,8 @@ public static class NtfsScanner
                                 // $MFT stream is mapped to volume ranges. For example, with
                                 // 1024-byte records, record 100 with an attribute at 152 and
                                 // content at 24 maps stream offset 102400 + 176.
-                                if (TryMapStreamOffset(mftRuns, baseOff + off + content, resLen, out var mapped))
-                                    runs = mapped;
+                                runs = ResidentRuns(rec, bps, off + content, resLen,
+                                    (at, n) => TryMapStreamOffset(mftRuns, baseOff + at, n, out var mapped) ? mapped : null);
                             }
                         }
                         else
@@ -279,6 +279,25 @@ public static class NtfsScanner
         }
         mapped.Clear();
         return false;
+    }
+
+    /// <summary>
+    /// Volume ranges of the resident bytes [start, start + length) of record r. On disk the last two
+    /// bytes of each sector hold the update sequence number; their true bytes are taken from the
+    /// update sequence array. map turns a range of the record into volume ranges, or null.
+    /// </summary>
+    internal static List<DataRun>? ResidentRuns(byte[] r, int sector, int start, int length, Func<int, int, List<DataRun>?> map)
+    {
+        int so = BinaryPrimitives.ReadUInt16LittleEndian(r.AsSpan(4, 2));
+        var runs = new List<DataRun>();
+        for (int at = start, end = start + length; at < end;)
+        {
+            int slot = (at / sector + 1) * sector - 2, n = Math.Min(at < slot ? slot : slot + 2, end) - at;
+            if (map(at < slot ? at : so + (at / sector + 1) * 2 + at - slot, n) is not { } part) return null;
+            runs.AddRange(part);
+            at += n;
+        }
+        return runs;
     }
 
     /// <summary>

@@ -115,7 +115,7 @@ public static class UnformatScanner
                                 int doff = BinaryPrimitives.ReadUInt16LittleEndian(rec.AsSpan(off + 20, 2));
                                 // Resident data lives inside the record, so its run points at
                                 // those bytes on disk.
-                                if (dlen > 0 && doff + dlen <= len) { size = dlen; runs = new List<DataRun> { new(abs + off + doff, dlen) }; }
+                                if (dlen > 0 && doff + dlen <= len) { size = dlen; runs = NtfsScanner.ResidentRuns(rec, sector, off + doff, dlen, (at, n) => [new(abs + at, n)]); }
                             }
                             else
                             {
