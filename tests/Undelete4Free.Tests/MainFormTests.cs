@@ -19,19 +19,21 @@ public class MainFormTests
         return data;
     }
 
-    private static byte[] Jpeg()
+    private static byte[] Jpeg(int side = 30)
     {
         var output = new MemoryStream();
-        using (var bitmap = new Bitmap(40, 30)) bitmap.Save(output, ImageFormat.Jpeg);
+        using (var bitmap = new Bitmap(side, side)) bitmap.Save(output, ImageFormat.Jpeg);
         return output.ToArray();
     }
 
     /// <summary>
-    /// Photos/a.jpg (a whole JPEG), Docs/a.jpg (not a JPEG) and Docs/notes.txt, all deleted.
+    /// Photos/a.jpg (a whole JPEG), Docs/a.jpg (not a JPEG) and Docs/notes.txt, all deleted; and
+    /// Other/live.jpg, not deleted, when live is given.
     /// </summary>
-    private static DiskImage Image(int megabytes = 16)
+    private static DiskImage Image(int megabytes = 16, byte[]? live = null)
     {
         var image = new DiskImage("NTFS", megabytes);
+        if (live != null) image.Write("Other/live.jpg", live);
         image.Write("Photos/a.jpg", Photo);
         image.Write("Docs/a.jpg", Junk);
         image.Write("Docs/notes.txt", Notes);
@@ -42,16 +44,17 @@ public class MainFormTests
     /// <summary>
     /// Shows the main window, waits for its drive list, chooses drive there and presses Start.
     /// </summary>
-    private static async Task<MainForm> Start(DriveItem drive)
+    private static async Task<MainForm> Start(DriveItem drive, string folder = "")
     {
         var form = new MainForm();
         bool shown = false;
         form.Shown += (_, _) => shown = true;
         form.Show();
         await Gui.Until(() => shown && !Gui.Field<bool>(form, "loadingDrives"));
-        var drives = Gui.Field<Step1Control>(form, "step1").DriveCombo;
-        drives.Items.Add(drive);
-        drives.SelectedItem = drive;
+        var step1 = Gui.Field<Step1Control>(form, "step1");
+        step1.DriveCombo.Items.Add(drive);
+        step1.DriveCombo.SelectedItem = drive;
+        if (folder != "") { step1.oneFolder.Checked = true; step1.folderText.Text = folder; }
         form.next.PerformClick();
         return form;
     }
@@ -137,6 +140,23 @@ public class MainFormTests
         var rows = Rows(form);
         Assert.Equal(rows.Distinct(), rows);
         Assert.Contains((image.File + "\\Docs\\notes.txt", L.T("ChanceUncertain")), rows);
+    });
+
+    [Fact]
+    public void FolderScanListsOnlyThatFolderThenResumeRunsTheDeepScanOfTheWholeDrive() => Gui.Run(async () =>
+    {
+        using var image = Image(live: Jpeg(400));
+        using var form = await Start(image.Drive, image.File + "\\Photos");
+        var step2 = Step2(form);
+        await Gui.Until(() => form.resume.Visible);
+        Assert.Equal((L.T("DeepOffer"), L.T("StartDeep")), (step2.ProgressLabel.Text, form.resume.Text));
+        Assert.Equal([image.File + "\\Photos\\a.jpg"], Rows(form).Select(r => r.File));
+
+        form.resume.PerformClick();
+        await Completed(form);
+        Assert.Equal(L.F("SearchLocation", image.File + " (" + L.T("SearchWholeDrive") + ")"), step2.SearchLocationLabel.Text);
+        // Only the Deep phase finds the JPEG that is still on the drive, outside the folder.
+        Assert.Contains(Rows(form), r => r.File.StartsWith("recovered_") && r.File.EndsWith(".jpg"));
     });
 
     [Fact]
