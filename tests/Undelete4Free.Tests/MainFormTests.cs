@@ -224,5 +224,26 @@ public class MainFormTests
         var files = Directory.GetFiles(target).OrderBy(f => f).ToList();
         Assert.Equal(["a (1).jpg", "a.jpg"], files.Select(Path.GetFileName));
         Assert.Equal(Photo.Concat(Junk), files.Select(File.ReadAllBytes).OrderBy(b => b.Length).SelectMany(b => b));
+        // Donate hands the page to the system; Mono 6.8 cannot shell-open an address and says so.
+        Assert.Throws<System.ComponentModel.Win32Exception>(() => step3.donateButton.PerformClick());
+    });
+
+    [Fact]
+    public void PreviewShowsThePictureOrSaysItIsUnavailable() => Gui.Run(async () =>
+    {
+        using var image = Image();
+        using var form = await Start(image.Drive);
+        await Completed(form);
+        var grid = Step2(form).Grid;
+        void DoubleClick(string file) => typeof(DataGridView).GetMethod("OnCellDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(grid, [new DataGridViewCellEventArgs(grid.Columns["Name"].Index, Rows(form).FindIndex(r => r.File == image.File + file))]);
+        Size? shown = null;
+        var preview = Gui.NextDialog(dialog => { shown = (dialog as PreviewForm)?.picture.Image?.Size; dialog.Close(); });
+        DoubleClick("\\Photos\\a.jpg");
+        await preview;
+        Assert.Equal(new Size(30, 30), shown);
+        var message = Gui.NextDialog();
+        DoubleClick("\\Docs\\a.jpg");
+        Assert.Equal(L.T("PreviewUnavailable"), await message);
     });
 }
