@@ -379,8 +379,11 @@ public sealed class MainForm : Form
         grid.CellValuePushed += GridCellValuePushed;
         grid.ColumnHeaderMouseClick += GridColumnHeaderMouseClick;
         // Commits the checkbox at once, so CellValuePushed runs on the click and not only when the
-        // cell loses focus.
+        // cell loses focus. Mono raises no dirty state change for a checkbox click, only
+        // CellContentClick after the box has toggled, so the edit is committed there as well (on
+        // .NET Framework it is already committed by then).
         grid.CurrentCellDirtyStateChanged += (_, _) => { if (grid.IsCurrentCellDirty && grid.CurrentCell is DataGridViewCheckBoxCell) grid.CommitEdit(DataGridViewDataErrorContexts.Commit); };
+        grid.CellContentClick += (_, e) => { if (e.ColumnIndex == grid.Columns["Pick"]!.Index) grid.CommitEdit(DataGridViewDataErrorContexts.Commit); };
         grid.CellValueChanged += (_, e) => { if (e.RowIndex >= 0 && e.ColumnIndex == grid.Columns["Pick"]!.Index) { UpdateSelectionSummary(); grid.InvalidateRow(e.RowIndex); } };
         // Double-clicks on the preview column are left to CellContentClick so the preview does not
         // open twice.

@@ -188,7 +188,11 @@ public class MainFormTests
         step2.SelectAll.Checked = true;
         Assert.Equal(L.F("SelectedSummary", 2, $"{9000 / 1024.0:0.#} KB"), step2.SelectedSummary.Text);
         Assert.Equal((L.F("RecoverCount", 2), true), (form.recover.Text, form.recover.Enabled));
-        step2.Grid.Rows[0].Cells["Pick"].Value = false;
+        // A mouse click on the first row's check box, as the grid gets it: down, up, then the click.
+        var box = step2.Grid.GetCellDisplayRectangle(step2.Grid.Columns["Pick"].Index, 0, false);
+        foreach (var name in new[] { "OnMouseDown", "OnMouseUp", "OnMouseClick" })
+            typeof(DataGridView).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(step2.Grid,
+                [new MouseEventArgs(MouseButtons.Left, 1, box.X + box.Width / 2, box.Y + box.Height / 2, 0)]);
         Assert.Equal(L.F("SelectedSummaryOne", 1, $"{6000 / 1024.0:0.#} KB"), step2.SelectedSummary.Text);
         Assert.Equal(L.F("RecoverCountOne", 1), form.recover.Text);
     });
