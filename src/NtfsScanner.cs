@@ -96,7 +96,8 @@ public static class NtfsScanner
                                     (at, n) => TryMapStreamOffset(mftRuns, baseOff + at, n, out var mapped) ? mapped : null);
                             }
                         }
-                        else
+                        // A non-resident header is 64 bytes; a shorter attribute is passed over.
+                        else if (len >= 64)
                         {
                             size = BinaryPrimitives.ReadInt64LittleEndian(rec.AsSpan(off + 48, 8));
                             int mapping = BinaryPrimitives.ReadUInt16LittleEndian(rec.AsSpan(off + 32, 2));

@@ -117,7 +117,8 @@ public static class UnformatScanner
                                 // those bytes on disk.
                                 if (dlen > 0 && doff + dlen <= len) { size = dlen; runs = NtfsScanner.ResidentRuns(rec, sector, off + doff, dlen, (at, n) => [new(abs + at, n)]); }
                             }
-                            else
+                            // A non-resident header is 64 bytes; a shorter attribute is passed over.
+                            else if (len >= 64)
                             {
                                 size = BinaryPrimitives.ReadInt64LittleEndian(rec.AsSpan(off + 48, 8));
                                 int po = BinaryPrimitives.ReadUInt16LittleEndian(rec.AsSpan(off + 32, 2));

@@ -1,3 +1,4 @@
+using System.Text;
 using System.Text.RegularExpressions;
 
 namespace Undelete4Free.Tests;
@@ -34,6 +35,34 @@ public class RawVolumeTests
         var file = Assert.Single(found);
         Assert.Equal(("Summer holiday.bin", "\\Photos\\", RecoverySource.RecentMetadata), (file.SuggestedName, file.OriginalPath, file.Source));
         Assert.Equal(data, Copy(v, file.Runs!, file.Length));
+    }
+
+    [Fact]
+    public void ShortDataAttributeAtARecordsEndEndsNeitherNtfsPhase()
+    {
+        using var image = new DiskImage("NTFS", 16);
+        var data = Random(20000, 6);
+        image.Write("Photos/damaged.bin", data);
+        image.Delete("Photos/damaged.bin");
+        // In the deleted file's record, a filler attribute leads from the end marker to a
+        // non-resident unnamed $DATA attribute of 24 bytes in the record's last 24 bytes.
+        var whole = File.ReadAllBytes(image.File);
+        var name = Encoding.Unicode.GetBytes("damaged.bin");
+        int at = Enumerable.Range(0, whole.Length / 1024).Select(i => i * 1024).Single(r =>
+            Encoding.ASCII.GetString(whole, r, 4) == "FILE" && whole[r + 22] == 0 && whole.AsSpan(r, 1024).IndexOf(name) >= 0);
+        int end = BitConverter.ToUInt16(whole, at + 20);
+        while (BitConverter.ToUInt32(whole, at + end) != 0xFFFFFFFF) end += BitConverter.ToInt32(whole, at + end + 4);
+        BitConverter.GetBytes(0xF0).CopyTo(whole, at + end);
+        BitConverter.GetBytes(1000 - end).CopyTo(whole, at + end + 4);
+        BitConverter.GetBytes(0x80).CopyTo(whole, at + 1000);
+        BitConverter.GetBytes(24).CopyTo(whole, at + 1004);
+        whole[at + 1008] = 1;
+        File.WriteAllBytes(image.File, whole);
+        using var v = image.Open();
+        var file = Assert.Single(FileSystemScanner.ScanDeleted(v, "NTFS", null, CancellationToken.None));
+        Assert.Equal("damaged.bin", file.SuggestedName);
+        Assert.Equal(data, Copy(v, file.Runs!, file.Length));
+        Assert.Contains(UnformatScanner.Scan(v, "NTFS", null, CancellationToken.None), f => f.SuggestedName == "damaged.bin");
     }
 
     [Fact]
