@@ -115,10 +115,10 @@ public static class NtfsScanner
                     if (id >= resumeRecord && entry.Deleted && !entry.Directory &&
                         entry.Size >= 0 && entry.Runs is { Count: > 0 })
                     {
-                        var path = BuildPath(entry.ParentId, entries);
-                        // A bare "\\" with a non-root parent means the parent is not known yet, so
-                        // the file waits for the final pass.
-                        if (path != "\\" || entry.ParentId == 5)
+                        var path = BuildPath(entry.ParentId, entries, out bool complete);
+                        // A path that does not reach the root means a folder on it is not known
+                        // yet, so the file waits for the final pass.
+                        if (complete)
                         {
                             emitted.Add(id);
                             string ext = Path.GetExtension(entry.Name).TrimStart('.').ToLowerInvariant();
@@ -144,7 +144,7 @@ public static class NtfsScanner
             // as-is, even if still incomplete.
             if (entry.Id < resumeRecord || emitted.Contains(entry.Id) || !entry.Deleted ||
                 entry.Directory || entry.Size < 0 || entry.Runs is not { Count: > 0 }) continue;
-            var path = BuildPath(entry.ParentId, entries);
+            var path = BuildPath(entry.ParentId, entries, out _);
             string ext = Path.GetExtension(entry.Name).TrimStart('.').ToLowerInvariant();
             yield return new FoundFile(entry.Runs[0].Offset, entry.Size, ext,
                 entry.Name, L.T("ChanceGood"), path, entry.Runs,
@@ -153,10 +153,11 @@ public static class NtfsScanner
         progress?.Report(new ScanProgress(records, records, 100, L.T("RecentPhase")));
     }
 
-    private static string BuildPath(long parent, Dictionary<long, Entry> entries)
+    private static string BuildPath(long parent, Dictionary<long, Entry> entries, out bool complete)
     {
         // Walks up from the parent until it reaches the root (5), an unknown id, or an id seen
         // before, so cycles end. For example, 40→30→5 named "b" and "a" gives "\a\b\".
+        // complete tells whether the walk reached the root.
         var parts = new Stack<string>();
         var visited = new HashSet<long>();
         long current = parent;
@@ -167,6 +168,7 @@ public static class NtfsScanner
                 parts.Push(directory.Name);
             current = directory.ParentId;
         }
+        complete = current == 5;
         return parts.Count == 0 ? "\\" : "\\" + string.Join("\\", parts) + "\\";
     }
 
