@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Runtime.ExceptionServices;
 using System.Windows.Forms;
 
 namespace Undelete4Free;
@@ -14,8 +15,11 @@ internal static class Program
             // Exceptions on other threads are only logged here.
             AppDomain.CurrentDomain.UnhandledException += (_, e) =>
                 StartupLog.Write($"Unhandled exception (terminating={e.IsTerminating}): {e.ExceptionObject}");
-            // This must run before any window is created.
-            Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
+            // This must run before any window is created. Exceptions on the UI thread leave the
+            // message loop and reach the catch below; Mono hands them to ThreadException whatever
+            // the mode, so they are thrown again from there.
+            Application.SetUnhandledExceptionMode(UnhandledExceptionMode.ThrowException);
+            Application.ThreadException += (_, e) => ExceptionDispatchInfo.Capture(e.Exception).Throw();
             // "--lang=de-DE" yields "de-DE". An unknown culture is ignored and the system culture
             // stays in effect.
             string? cultureArg = args.FirstOrDefault(a => a.StartsWith("--lang=", StringComparison.OrdinalIgnoreCase))?.Split('=', 2).ElementAtOrDefault(1);
@@ -51,6 +55,9 @@ internal static class Program
             Environment.ExitCode = 1;
             try
             {
+                // Under Mono, what the ended message loop left pending would close the dialog at
+                // once, so it is handled first.
+                Application.DoEvents();
                 using var dialog = new Form
                 {
                     Text = "Undelete4Free",
