@@ -35,6 +35,7 @@ public sealed class MainForm : Form
     private readonly Step2Control step2 = StartupLog.Create("Step2", () => new Step2Control { Dock = DockStyle.Fill });
     private readonly Step3Control step3 = StartupLog.Create("Step3", () => new Step3Control { Dock = DockStyle.Fill });
     private readonly System.Windows.Forms.Timer uiTimer = new() { Interval = 150 };
+    private readonly ToolTip searchLocationTip = new();
     private readonly object progressGate = new();
     private readonly HashSet<string> knownTypes = new(StringComparer.CurrentCultureIgnoreCase);
     private bool loadingDrives;
@@ -158,7 +159,8 @@ public sealed class MainForm : Form
         {
             using var stream = System.Reflection.Assembly.GetExecutingAssembly()
                 .GetManifestResourceStream("Undelete4Free.AssetsLogo.png");
-            if (stream != null) logo.Image = Image.FromStream(stream);
+            // A copy is kept, since an image read from a stream needs that stream open for its life.
+            if (stream != null) { using var image = Image.FromStream(stream); logo.Image = new Bitmap(image); }
         }
         catch { }
     }
@@ -522,7 +524,7 @@ public sealed class MainForm : Form
         progressText.Text = L.F("RecentStatus", 0, 0);
         step2.SearchLocationLabel.Text = L.F("SearchLocation", scanFolderMode ? step1.SelectedFolder : drive.Root);
         step2.SearchLocationLabel.Tag = scanFolderMode ? step1.SelectedFolder : drive.Root;
-        new ToolTip().SetToolTip(step2.SearchLocationLabel, (string)step2.SearchLocationLabel.Tag!);
+        searchLocationTip.SetToolTip(step2.SearchLocationLabel, (string)step2.SearchLocationLabel.Tag!);
         page = 1; ShowPage();
         await Task.Delay(40);
         await Scan(true);
