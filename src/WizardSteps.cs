@@ -9,7 +9,7 @@ namespace Undelete4Free;
 
 public class Step1Control : UserControl
 {
-    // Public accessors for Form1 to wire up
+    // Public accessors for MainForm to wire up
     public ComboBox DriveCombo => driveCombo;
     public Button RefreshButton => refreshButton;
     public event EventHandler? SourceStateChanged;
@@ -213,7 +213,7 @@ public class Step1Control : UserControl
 
 public class Step2Control : UserControl
 {
-    // Public accessors for Form1 to wire up
+    // Public accessors for MainForm to wire up
     public Label TitleLabel => titleLabel;
     public Label StepLabel => stepLabel;
     public AccentProgressBar ProgressBar => progressBar;
