@@ -674,7 +674,7 @@ internal static class Theme
         // to show.
         b.FlatStyle = FlatStyle.Flat;
         b.UseVisualStyleBackColor = false;
-        void Paint() {
+        void ApplyPalette() {
             b.BackColor = b.Enabled ? Accent : DisabledBack;
             b.ForeColor = b.Enabled ? System.Drawing.Color.White : DisabledFore;
             b.FlatAppearance.BorderColor = b.Enabled ? Accent : System.Drawing.Color.FromArgb(190, 190, 190);
@@ -683,9 +683,9 @@ internal static class Theme
             b.FlatAppearance.MouseOverBackColor = b.Enabled ? AccentHover : DisabledBack;
         }
         // Subscribing keeps the palette in sync if a button gets toggled later.
-        b.EnabledChanged += (_, _) => Paint();
+        b.EnabledChanged += (_, _) => ApplyPalette();
         // EnabledChanged fires only on a change, so the palette is applied once here to match the
         // button's current state.
-        Paint();
+        ApplyPalette();
     }
 }
