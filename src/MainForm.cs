@@ -781,21 +781,21 @@ public sealed class MainForm : Form
     /// </summary>
     private static string CountSuffix(int count)
     {
-        var culture = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
-        int many = count % 10, teen = count % 100;
-        if (culture is "ru" or "uk")
+        var language = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+        int lastDigit = count % 10, lastTwoDigits = count % 100;
+        if (language is "ru" or "uk")
         {
-            if (many == 1 && teen != 11) return "One";
-            if (many is >= 2 and <= 4 && teen is < 12 or > 14) return "Few";
+            if (lastDigit == 1 && lastTwoDigits != 11) return "One";
+            if (lastDigit is >= 2 and <= 4 && lastTwoDigits is < 12 or > 14) return "Few";
             return "";
         }
-        if (culture == "pl")
+        if (language == "pl")
         {
             if (count == 1) return "One";
-            if (many is >= 2 and <= 4 && teen is < 12 or > 14) return "Few";
+            if (lastDigit is >= 2 and <= 4 && lastTwoDigits is < 12 or > 14) return "Few";
             return "";
         }
-        if (culture is "cs" or "sk") return count == 1 ? "One" : count is >= 2 and <= 4 ? "Few" : "";
+        if (language is "cs" or "sk") return count == 1 ? "One" : count is >= 2 and <= 4 ? "Few" : "";
         return count == 1 ? "One" : "";
     }
 
