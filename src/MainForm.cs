@@ -332,9 +332,8 @@ public sealed class MainForm : Form
     {
         if (updatingFilterControls) return;
         string text = step2.FilterText.Text.Trim();
-        var type = confirmedType;
         // An empty confirmedChance parses to 0, which means no chance filter.
-        int chance = int.TryParse(confirmedChance, out var ixx) ? ixx : 0;
+        int chance = int.TryParse(confirmedChance, out var index) ? index : 0;
         found.Clear();
         foreach (var file in allFound)
         {
@@ -342,7 +341,7 @@ public sealed class MainForm : Form
             if (text.Length > 0 && !file.SuggestedName.Contains(text, StringComparison.CurrentCultureIgnoreCase) &&
                 !DisplayPath(file.OriginalPath).Contains(text, StringComparison.CurrentCultureIgnoreCase)) continue;
             var fileType = string.IsNullOrWhiteSpace(file.Type) ? L.T("NoExtension") : file.Type.ToUpperInvariant();
-            if (type.Length > 0 && !fileType.Equals(type, StringComparison.OrdinalIgnoreCase)) continue;
+            if (confirmedType.Length > 0 && !fileType.Equals(confirmedType, StringComparison.OrdinalIgnoreCase)) continue;
             if (chance > 0 && ChanceRank(file) != chance - 1) continue;
             found.Add(file);
         }
