@@ -700,10 +700,10 @@ public sealed class MainForm : Form
         ScanProgress x;
         SearchPhase p;
         lock (progressGate) { x = latestProgress; p = latestProgressPhase; }
-        var found = Interlocked.Read(ref workerFoundCount);
+        var foundCount = Interlocked.Read(ref workerFoundCount);
         return p == SearchPhase.Deep
-            ? L.F("PausedDeepStatus", x.Percent, FormatSize(x.Position), FormatSize(x.Total), found)
-            : L.F("PausedMetadataStatus", x.Percent, found);
+            ? L.F("PausedDeepStatus", x.Percent, FormatSize(x.Position), FormatSize(x.Total), foundCount)
+            : L.F("PausedMetadataStatus", x.Percent, foundCount);
     }
 
     private void QueueFound(FoundFile f)
@@ -726,20 +726,20 @@ public sealed class MainForm : Form
         while (added < maxItems && pendingFound.TryDequeue(out var item))
         { allFound.Add(item); batch.Add(item); displayedBytes += Math.Max(0, item.Length); added++; }
         if (added > 0) { RefreshTypeFilter(batch); ApplyFilter(); }
-        ScanProgress p; SearchPhase phase; bool have;
-        lock (progressGate) { have = hasProgress; p = latestProgress; phase = latestProgressPhase; }
+        ScanProgress p; SearchPhase progressPhase; bool have;
+        lock (progressGate) { have = hasProgress; p = latestProgress; progressPhase = latestProgressPhase; }
         // Progress text is updated only while a scan is running, so the final status text set by
         // Scan stays.
         if (scanCts is not null && have)
         {
             // Keeps the bar within 0 to 100 whatever the scanner reports.
             bar.Value = Math.Clamp(p.Percent, 0, 100);
-            var found = Interlocked.Read(ref workerFoundCount);
-            progressText.Text = phase switch
+            var foundCount = Interlocked.Read(ref workerFoundCount);
+            progressText.Text = progressPhase switch
             {
-                SearchPhase.Recent => L.F("RecentStatus", p.Percent, found),
-                SearchPhase.Unformat => L.F("UnformatStatus", p.Percent, found),
-                SearchPhase.Deep => L.F("DeepStatus", scanDrive?.Root ?? "", FormatSize(p.Position), FormatSize(p.Total), p.Percent, found),
+                SearchPhase.Recent => L.F("RecentStatus", p.Percent, foundCount),
+                SearchPhase.Unformat => L.F("UnformatStatus", p.Percent, foundCount),
+                SearchPhase.Deep => L.F("DeepStatus", scanDrive?.Root ?? "", FormatSize(p.Position), FormatSize(p.Total), p.Percent, foundCount),
                 _ => progressText.Text,
             };
         }
