@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
@@ -417,7 +416,7 @@ public sealed class MainForm : Form
     private void GridColumnHeaderMouseClick(object? sender, DataGridViewCellMouseEventArgs e)
     {
         // Ignores the Pick column, index 0, and the Preview column, the last one.
-        if (e.ColumnIndex <= 0 || e.ColumnIndex >= ((BaseCollection)grid.Columns).Count - 1) return;
+        if (e.ColumnIndex <= 0 || e.ColumnIndex >= grid.Columns.Count - 1) return;
         // Clicking the sorted column again reverses the order. Another column starts ascending.
         if (sortColumn == e.ColumnIndex) sortAscending = !sortAscending; else { sortColumn = e.ColumnIndex; sortAscending = true; }
         ApplySort();
