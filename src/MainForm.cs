@@ -1018,7 +1018,7 @@ public sealed class MainForm : Form
     /// <summary>
     /// 1536 gives "1.5 KB". Values of 0 or less give "0 B", and TB is the largest unit.
     /// </summary>
-    private static string FormatSize(long b) { if (b <= 0) return "0 B"; string[] a = { "B", "KB", "MB", "GB", "TB" }; double size = b; int i = 0; while (size >= 1024 && i < a.Length - 1) { size /= 1024; i++; } return $"{size:0.#} {a[i]}"; }
+    private static string FormatSize(long b) { if (b <= 0) return "0 B"; string[] units = { "B", "KB", "MB", "GB", "TB" }; double size = b; int i = 0; while (size >= 1024 && i < units.Length - 1) { size /= 1024; i++; } return $"{size:0.#} {units[i]}"; }
 
     protected override void Dispose(bool disposing)
     {
