@@ -176,8 +176,8 @@ public static class UnformatScanner
             byte h = r[p++]; int lenSize = h & 15, offSize = h >> 4;
             // Sparse runs, which have no offset bytes, make the whole list invalid.
             if (lenSize == 0 || lenSize > 8 || offSize == 0 || offSize > 8 || p + lenSize + offSize > end) return null;
-            long clusters = U(r, p, lenSize); p += lenSize;
-            long delta = S(r, p, offSize); p += offSize;
+            long clusters = ReadUnsigned(r, p, lenSize); p += lenSize;
+            long delta = ReadSigned(r, p, offSize); p += offSize;
             // Run offsets are signed deltas from the previous run's cluster.
             lcn += delta;
             if (clusters <= 0 || lcn < 0) return null;
@@ -189,8 +189,8 @@ public static class UnformatScanner
         return left == 0 ? runs : null;
     }
 
-    private static long U(byte[] b, int p, int n) { long v = 0; for (int i = 0; i < n; i++) v |= (long)b[p + i] << (8 * i); return v; }
-    private static long S(byte[] b, int p, int n) { long v = U(b, p, n); if ((b[p + n - 1] & 0x80) != 0 && n < 8) v |= -1L << (8 * n); return v; }
+    private static long ReadUnsigned(byte[] b, int p, int n) { long v = 0; for (int i = 0; i < n; i++) v |= (long)b[p + i] << (8 * i); return v; }
+    private static long ReadSigned(byte[] b, int p, int n) { long v = ReadUnsigned(b, p, n); if ((b[p + n - 1] & 0x80) != 0 && n < 8) v |= -1L << (8 * n); return v; }
     private static bool IsNtfsSystemName(string n) => string.IsNullOrWhiteSpace(n) || n.StartsWith("$", StringComparison.Ordinal) || n.Equals("System Volume Information", StringComparison.OrdinalIgnoreCase);
     private static string Sanitize(string n)
     {
