@@ -40,10 +40,10 @@ public static class UnformatScanner
 
         // The head range is a twentieth of the volume, clamped to 512 MiB to 4 GiB and never past
         // the end. A 40 GiB volume scans 2 GiB.
-        long q = Math.Min(v.Length, Math.Max(512L * 1024 * 1024, Math.Min(4L * 1024 * 1024 * 1024, v.Length / 20)));
-        var ranges = new List<(long Start, long Length)> { (0, q) };
+        long head = Math.Min(v.Length, Math.Max(512L * 1024 * 1024, Math.Min(4L * 1024 * 1024 * 1024, v.Length / 20)));
+        var ranges = new List<(long Start, long Length)> { (0, head) };
         // Up to 256 MiB from the end, starting after the head so the two never overlap.
-        long tail = Math.Min(256L * 1024 * 1024, Math.Max(0, v.Length - q));
+        long tail = Math.Min(256L * 1024 * 1024, Math.Max(0, v.Length - head));
         if (tail > 0) ranges.Add((v.Length - tail, tail));
         long total = ranges.Sum(x => x.Length);
         long processed = 0;
