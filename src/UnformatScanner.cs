@@ -128,7 +128,7 @@ public static class UnformatScanner
                         off += len;
                     }
                     if (!string.IsNullOrWhiteSpace(name) && !IsNtfsSystemName(name))
-                        entries[rid] = new OldEntry(rid, parent, Sanitize(name!), (rec[22] & 0x02) != 0, size, runs, abs);
+                        entries[rid] = new OldEntry(rid, parent, Sanitize(name!), isDirectory, size, runs, abs);
                 }
                 pos += n; processed += n;
                 // The raw scan fills 0–80 %, and building entries fills 80–100 %.
