@@ -17,7 +17,7 @@ public static class UnformatScanner
         {
             // If the boot sector doesn't read as NTFS, the defaults of 512-byte sectors, 4096-byte
             // clusters and 1024-byte records stay in use.
-            if (v.Read(0, boot, 512) >= 512 && Encoding.ASCII.GetString(boot, 3, 8) == "NTFS    ")
+            if (v.Read(0, boot, boot.Length) >= boot.Length && Encoding.ASCII.GetString(boot, 3, 8) == "NTFS    ")
             {
                 sector = BinaryPrimitives.ReadUInt16LittleEndian(boot.AsSpan(11, 2));
                 // Bytes per sector times sectors per cluster, e.g. 512 × 8 = 4096.
