@@ -9,7 +9,7 @@ public static class FileSystemScanner{
  private static IEnumerable<FoundFile> ScanExFat(RawVolume v,IProgress<ScanProgress>? progress,CancellationToken ct){
   var boot=new byte[512]; if(v.Read(0,boot,boot.Length)<120 || Encoding.ASCII.GetString(boot,3,8)!="EXFAT   ") yield break;
   if(boot[108]<9 || boot[108]>12 || boot[109]>25-boot[108]) yield break;
-  int bps=1<<boot[108], spc=1<<boot[109]; long cluster=(long)bps*spc;
+  int bps=1<<boot[108], spc=1<<boot[109]; long clusterBytes=(long)bps*spc;
   long fatOffsetBytes=(long)BinaryPrimitives.ReadUInt32LittleEndian(boot.AsSpan(80,4))*bps;uint heapStart=BinaryPrimitives.ReadUInt32LittleEndian(boot.AsSpan(88,4));
   uint clusterCount=BinaryPrimitives.ReadUInt32LittleEndian(boot.AsSpan(92,4));
   // The exFAT root lives in an FAT chain, not at a spec offset: read it like any other directory.
@@ -18,7 +18,7 @@ public static class FileSystemScanner{
   while(dirs.Count>0){
    if(ct.IsCancellationRequested) yield break; var cur=dirs.Dequeue();
    if(cur.Cluster<2 || cur.Cluster>clusterCount+1 || !visited.Add(cur.Cluster)) continue;
-   var chainData=new MemoryStream();uint c=cur.Cluster;for(int n=0;c>=2 && !IsExFatEnd(c) && n++<100000;c=ReadExFat(c)){var d=new byte[(int)cluster];if(v.Read(Off(c),d,d.Length)<=0)break;chainData.Write(d);var next=ReadExFat(c);if(next==0||next==uint.MaxValue)break;}
+   var chainData=new MemoryStream();uint c=cur.Cluster;for(int n=0;c>=2 && !IsExFatEnd(c) && n++<100000;c=ReadExFat(c)){var d=new byte[(int)clusterBytes];if(v.Read(Off(c),d,d.Length)<=0)break;chainData.Write(d);var next=ReadExFat(c);if(next==0||next==uint.MaxValue)break;}
    var dir=chainData.ToArray();
 
    for(int p=0;p+32<=dir.Length;){
@@ -28,8 +28,8 @@ public static class FileSystemScanner{
     var name=Sanitize(sb.ToString()); bool isDir=(dir[p+4]&0x10)!=0; p+=(sec+1)*32;
     if(inUse && isDir && first>=2)dirs.Enqueue((first,cur.Path+name+"\\"));
     if(inUse || isDir || size<=0 || first<2) continue;
-    var runs=new List<DataRun>();long remaining=size;uint cluster2=first;int iter=0;
-    while(remaining>0 && cluster2>=2 && iter++<100000){long n=Math.Min(remaining,cluster);runs.Add(new(Off(cluster2),n));remaining-=n;if(remaining<=0)break;if(noChain)cluster2++;else{uint next=ReadExFat(cluster2);if(next==0||next==uint.MaxValue||IsExFatEnd(next))break;cluster2=next;}}
+    var runs=new List<DataRun>();long remaining=size;uint cl=first;int iter=0;
+    while(remaining>0 && cl>=2 && iter++<100000){long n=Math.Min(remaining,clusterBytes);runs.Add(new(Off(cl),n));remaining-=n;if(remaining<=0)break;if(noChain)cl++;else{uint next=ReadExFat(cl);if(next==0||next==uint.MaxValue||IsExFatEnd(next))break;cl=next;}}
     if(remaining!=0) continue;
     yield return new FoundFile(runs[0].Offset,size,Path.GetExtension(name).TrimStart('.').ToLowerInvariant(),name,L.T("ChanceGood"),cur.Path,runs,RecoverySource.RecentMetadata,IntegrityState.Unknown);
    }
