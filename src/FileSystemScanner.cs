@@ -53,7 +53,7 @@ public static class FileSystemScanner{
   uint fatSz=BinaryPrimitives.ReadUInt16LittleEndian(boot.AsSpan(22,2)); if(fatSz==0)fatSz=BinaryPrimitives.ReadUInt32LittleEndian(boot.AsSpan(36,4)); uint total=total16!=0?total16:total32;
   if(bps<512||spc==0||fatSz==0)yield break;
   long rootDirSectors=((long)rootEnt*32+bps-1)/bps, firstData=reserved+fats*(long)fatSz+rootDirSectors;
-  long dataClusters=((total!=0?total:0)-firstData)/spc; int fatType=dataClusters<4085?12:dataClusters<65525?16:32;
+  long dataClusters=(total-firstData)/spc; int fatType=dataClusters<4085?12:dataClusters<65525?16:32;
   uint rootCluster=fatType==32?BinaryPrimitives.ReadUInt32LittleEndian(boot.AsSpan(44,4)):0;
   long fatOffset=(long)reserved*bps; long clusterBytes=(long)bps*spc;
   var dirs=new Queue<(uint Cluster,string Path)>();
@@ -70,7 +70,7 @@ public static class FileSystemScanner{
     bool deleted=first==0xE5; string name;
     if(lfn.Count>0){var parts=lfn;parts.Reverse();name=string.Concat(parts);}else name=ReadShort(data,p,deleted);
     lfn.Clear(); if(string.IsNullOrWhiteSpace(name))continue;
-    uint cluster=fatType==32?BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(p+20,2)):0u; cluster=(uint)(((uint)cluster<<16)|BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(p+26,2)));
+    uint cluster=fatType==32?BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(p+20,2)):0u; cluster=(cluster<<16)|BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(p+26,2));
     uint size=BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(p+28,4)); bool isDir=(attr&0x10)!=0;
     if(!deleted&&isDir&&name!="."&&name!=".."&&cluster>=2)dirs.Enqueue((cluster,dirPath+name+"\\"));
     if(!deleted||isDir||size==0||cluster<2)continue;
