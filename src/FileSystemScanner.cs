@@ -68,7 +68,7 @@ public static class FileSystemScanner{
    for(int p=0;p+32<=data.Length;p+=32){ byte first=data[p]; if(first==0){lfn.Clear();continue;} byte attr=data[p+11];
     if(attr==0x0F){ lfn.Add(ReadLfn(data,p));continue; }
     bool deleted=first==0xE5; string name;
-    if(lfn.Count>0){var parts=lfn;parts.Reverse();name=string.Concat(parts);}else name=ReadShort(data,p,deleted);
+    if(lfn.Count>0){lfn.Reverse();name=string.Concat(lfn);}else name=ReadShort(data,p,deleted);
     lfn.Clear(); if(string.IsNullOrWhiteSpace(name))continue;
     uint cluster=fatType==32?BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(p+20,2)):0u; cluster=(cluster<<16)|BinaryPrimitives.ReadUInt16LittleEndian(data.AsSpan(p+26,2));
     uint size=BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(p+28,4)); bool isDir=(attr&0x10)!=0;
