@@ -60,7 +60,7 @@ public static class FileSystemScanner{
   if(fatType==32) dirs.Enqueue((rootCluster,"\\"));
   var visited=new HashSet<uint>();
   // FAT12/16 have a fixed-size root directory (a byte range right after the FATs).
-  long RootDirOffset=(reserved+fats*fatSz)*bps;
+  long rootDirOffset=(reserved+fats*fatSz)*bps;
   long bytesDone=0;
   foreach(var (data,dirPath) in ReadDirectories()){
    if(ct.IsCancellationRequested) yield break;
@@ -83,7 +83,7 @@ public static class FileSystemScanner{
    progress?.Report(new ScanProgress(bytesDone,Math.Max(bytesDone,1),0,L.T("RecentPhase")));
   }
   IEnumerable<(byte[] Data,string Path)> ReadDirectories(){
-   if(fatType!=32){var rootData=new byte[checked((int)(rootDirSectors*bps))];if(v.Read(RootDirOffset,rootData,rootData.Length)>0)yield return (rootData,"\\");}
+   if(fatType!=32){var rootData=new byte[checked((int)(rootDirSectors*bps))];if(v.Read(rootDirOffset,rootData,rootData.Length)>0)yield return (rootData,"\\");}
    while(dirs.Count>0){
     var cur=dirs.Dequeue();if(cur.Cluster<2||!visited.Add(cur.Cluster))continue;
     var chainData=new MemoryStream();uint c=cur.Cluster;for(int n=0;c>=2&&!IsFatEnd(c)&&n++<100000;c=ReadFat(c)){var d=new byte[checked((int)clusterBytes)];if(v.Read(Off(c),d,d.Length)<=0)break;chainData.Write(d);var next=ReadFat(c);if(next==0||next==0xFFFFFFFF)break;}
