@@ -1,8 +1,8 @@
 using System.Buffers.Binary; using System.IO; using System.Text;
 namespace Undelete4Free;
 public static class FileSystemScanner{
- public static IEnumerable<FoundFile> ScanDeleted(RawVolume v,string format,IProgress<ScanProgress>? progress,CancellationToken ct,long resumePosition=5){
-  if(format.Equals("NTFS",StringComparison.OrdinalIgnoreCase)){foreach(var f in NtfsScanner.ScanDeleted(v,progress,ct,resumePosition))yield return f;}
+ public static IEnumerable<FoundFile> ScanDeleted(RawVolume v,string format,IProgress<ScanProgress>? progress,CancellationToken ct,long resumeRecord=5){
+  if(format.Equals("NTFS",StringComparison.OrdinalIgnoreCase)){foreach(var f in NtfsScanner.ScanDeleted(v,progress,ct,resumeRecord))yield return f;}
   else if(format.StartsWith("FAT",StringComparison.OrdinalIgnoreCase)){foreach(var f in ScanFat(v,progress,ct))yield return f;}
   else if(format.Equals("exFAT",StringComparison.OrdinalIgnoreCase)){foreach(var f in ScanExFat(v,progress,ct))yield return f;}
  }
