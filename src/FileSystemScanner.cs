@@ -40,8 +40,8 @@ public static class FileSystemScanner{
   static bool IsExFatEnd(uint n)=>n>=0xFFFFFFF8;
  }
 
- private static string ReadLfn(byte[] d,int p){int[]o={1,3,5,7,9,14,16,18,20,22,24,28,30};var sb=new StringBuilder();
-  foreach(int i in o){ushort ch=BinaryPrimitives.ReadUInt16LittleEndian(d.AsSpan(p+i,2));if(ch==0||ch==0xFFFF)break;sb.Append((char)ch);}
+ private static string ReadLfn(byte[] d,int p){int[]offsets={1,3,5,7,9,14,16,18,20,22,24,28,30};var sb=new StringBuilder();
+  foreach(int i in offsets){ushort ch=BinaryPrimitives.ReadUInt16LittleEndian(d.AsSpan(p+i,2));if(ch==0||ch==0xFFFF)break;sb.Append((char)ch);}
   return sb.ToString();}
  private static string ReadShort(byte[] d,int p,bool deleted){var name=Encoding.ASCII.GetString(d,p,8).Trim();var ext=Encoding.ASCII.GetString(d,p+8,3).Trim();if(deleted&&name.Length>0)name="_"+name[1..];return string.IsNullOrEmpty(ext)?name:name+"."+ext;}
  private static string Sanitize(string name){foreach(char c in Path.GetInvalidFileNameChars())name=name.Replace(c,'_');return string.IsNullOrWhiteSpace(name)?"deleted_file":name;}
