@@ -45,10 +45,10 @@ public static class FileValidator
 
     private delegate (byte[] Data, int Count) Reader(long offset, int count);
 
-    private static IntegrityState ValidateJpeg(Reader read, long l)
+    private static IntegrityState ValidateJpeg(Reader read, long length)
     {
         // Only the first 1 MiB (1,048,576 bytes) is scanned for markers.
-        var start = read(0, (int)Math.Min(l, 1 << 20));
+        var start = read(0, (int)Math.Min(length, 1 << 20));
         var h = start.Data;
         if (start.Count < 4 || h[0] != 0xFF || h[1] != 0xD8 || h[2] != 0xFF) return IntegrityState.Damaged;
         bool sos = false, sof = false;
@@ -72,7 +72,7 @@ public static class FileValidator
                 sof = true;
             i += len;
         }
-        var tail = read(Math.Max(0, l - 2), 2);
+        var tail = read(Math.Max(0, length - 2), 2);
         bool eoi = tail.Count == 2 && tail.Data[0] == 0xFF && tail.Data[1] == 0xD9;
         // A frame header and a scan start are required; a missing end marker only lowers the
         // rating to Uncertain.
@@ -80,14 +80,14 @@ public static class FileValidator
         return eoi ? IntegrityState.Verified : IntegrityState.Uncertain;
     }
 
-    private static IntegrityState ValidatePng(Reader read, long l)
+    private static IntegrityState ValidatePng(Reader read, long length)
     {
-        if (l < 33) return IntegrityState.Damaged;
+        if (length < 33) return IntegrityState.Damaged;
         long pos = 0; bool ihdr = false, iend = false; int guard = 0;
         // The guard caps the walk at 100,000 chunks.
-        while (pos + 12 <= l && guard++ < 100_000)
+        while (pos + 12 <= length && guard++ < 100_000)
         {
-            var hdr = read(pos, (int)Math.Min(12, l - pos));
+            var hdr = read(pos, (int)Math.Min(12, length - pos));
             if (pos == 0)
             {
                 if (hdr.Count < 8 || !hdr.Data.AsSpan(0, 8).SequenceEqual(new byte[] { 0x89, 80, 78, 71, 13, 10, 26, 10 }))
@@ -97,7 +97,7 @@ public static class FileValidator
             if (hdr.Count < 8) return IntegrityState.Uncertain;
             uint len = BinaryPrimitives.ReadUInt32BigEndian(hdr.Data.AsSpan(0, 4));
             // Chunk lengths over 128 MiB, or chunks running past the file end, count as damage.
-            if (len > 128 * 1024 * 1024 || pos + 12 + len > l) return IntegrityState.Damaged;
+            if (len > 128 * 1024 * 1024 || pos + 12 + len > length) return IntegrityState.Damaged;
             var chunk = read(pos + 4, checked((int)len + 8));
             if (chunk.Count < len + 8) return IntegrityState.Uncertain;
             uint crc = BinaryPrimitives.ReadUInt32BigEndian(chunk.Data.AsSpan(4 + (int)len, 4));
@@ -111,21 +111,21 @@ public static class FileValidator
         return ihdr && iend ? IntegrityState.Verified : ihdr ? IntegrityState.Uncertain : IntegrityState.Damaged;
     }
 
-    private static IntegrityState ValidatePdf(Reader read, long l)
+    private static IntegrityState ValidatePdf(Reader read, long length)
     {
-        var h = read(0, (int)Math.Min(1024, l));
+        var h = read(0, (int)Math.Min(1024, length));
         if (h.Count < 5 || !h.Data.AsSpan(0, 5).SequenceEqual("%PDF-"u8)) return IntegrityState.Damaged;
         // The end marker is searched for only in the last 8192 bytes.
-        var tail = read(Math.Max(0, l - Math.Min(l, 8192)), (int)Math.Min(l, 8192));
+        var tail = read(Math.Max(0, length - Math.Min(length, 8192)), (int)Math.Min(length, 8192));
         return tail.Count > 0 && IndexOf(tail.Data.AsSpan(0, tail.Count), "%%EOF"u8) >= 0 ? IntegrityState.Verified : IntegrityState.Uncertain;
     }
 
-    private static IntegrityState ValidateZip(Reader read, long l)
+    private static IntegrityState ValidateZip(Reader read, long length)
     {
         var h = read(0, 4);
         if (h.Count < 4 || h.Data[0] != 0x50 || h.Data[1] != 0x4B || h.Data[2] != 3 || h.Data[3] != 4) return IntegrityState.Damaged;
         // 65,557 is the 22-byte end record plus the largest 65,535-byte comment.
-        var tail = read(Math.Max(0, l - Math.Min(l, 65_557)), (int)Math.Min(l, 65_557));
+        var tail = read(Math.Max(0, length - Math.Min(length, 65_557)), (int)Math.Min(length, 65_557));
         return tail.Count > 0 && IndexOf(tail.Data.AsSpan(0, tail.Count), stackalloc byte[] { 0x50, 0x4B, 5, 6 }) >= 0
             ? IntegrityState.Verified : IntegrityState.Uncertain;
     }
