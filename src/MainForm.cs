@@ -157,7 +157,7 @@ public sealed class MainForm : Form
         try
         {
             using var stream = System.Reflection.Assembly.GetExecutingAssembly()
-                .GetManifestResourceStream("Undelete4Free.AssetsLogo.png");
+                .GetManifestResourceStream("Undelete4Free.Assets.Logo.png");
             // A copy is kept, since an image read from a stream needs that stream open for its life.
             if (stream != null) { using var image = Image.FromStream(stream); logo.Image = new Bitmap(image); }
         }
